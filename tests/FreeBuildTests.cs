@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -50,6 +51,87 @@ public sealed class FreeBuildTests : IDisposable
         Assert.False(Harmony.HasAnyPatches("cyvania.freebuild"));
         Assert.False(player.HaveRequirements(piece, CanBuild));
     }
+
+    [Fact]
+    public void LocalPlayerBuildsWithoutStationInRange()
+    {
+        Assert.True(player.HaveRequirements(piece, CanBuild));
+        Assert.Same(workbench, piece.m_craftingStation);
+    }
+
+    [Fact]
+    public void BuildNeedsAKnownStationAndOtherwiseRunsTheGamesCheck()
+    {
+        var forge = Place<CraftingStation>(0);
+        forge.m_name = "$piece_forge";
+        var forgePiece = PieceFor(forge);
+        Assert.False(player.HaveRequirements(forgePiece, CanBuild));
+        Assert.True(player.HaveRequirements(PieceFor(null), CanBuild));
+        Assert.False(player.HaveRequirements(piece, Player.RequirementMode.IsKnown));
+        Assert.False(other.HaveRequirements(piece, CanBuild));
+        player.m_noPlacementCost = true;
+        Assert.True(player.HaveRequirements(forgePiece, CanBuild));
+    }
+
+    [Fact]
+    public void LocalPlayerRepairsWithoutStationInRange()
+    {
+        player.Repair(null, piece);
+        Assert.Equal(new[] { "Center: $msg_repaired" }, Messages());
+        Assert.Same(workbench, piece.m_craftingStation);
+    }
+
+    [Fact]
+    public void PiecesOnOrNearVehiclesNeedTheirStationInRangeOfThePiece()
+    {
+        var onShip = PieceFor(workbench);
+        onShip.gameObject.AddComponent<Ship>();
+        var underShip = PieceFor(workbench);
+        underShip.transform.parent = Place<Ship>(0).transform;
+        var overVagon = PieceFor(workbench);
+        Place<Vagon>(0).transform.parent = overVagon.transform;
+        var stationless = PieceFor(null);
+        stationless.gameObject.AddComponent<Vagon>();
+        foreach (var vehiclePiece in new[] { onShip, underShip, overVagon, stationless }) player.Repair(null, vehiclePiece);
+        other.Repair(null, piece);
+        Assert.Equal(Enumerable.Repeat("Center: $msg_missingstation", 5), Messages());
+
+        Place<CraftingStation>(0).m_name = "$piece_workbench";
+        player.Repair(null, onShip);
+        player.Repair(null, stationless);
+        Assert.Equal(new[] { "Center: $msg_repaired", "Center: $msg_repaired" }, Messages()[5..]);
+    }
+
+    [Fact]
+    public void LocalPlayerRemovesAimedPieceWithoutStationInRange()
+    {
+        player.m_hoveringPiece = piece;
+        Assert.True(player.RemovePiece());
+        Assert.True(piece == null);
+    }
+
+    [Fact]
+    public void RemovalCheckAloneAndOtherPlayersRemovalStillNeedTheStation()
+    {
+        Assert.False(player.CheckCanRemovePiece(piece));
+        player.m_hoveringPiece = PieceFor(workbench);
+        Assert.True(player.RemovePiece());
+        Assert.False(player.CheckCanRemovePiece(piece));
+        other.m_hoveringPiece = piece;
+        Assert.False(other.RemovePiece());
+        Assert.Same(workbench, piece.m_craftingStation);
+    }
+
+    [Fact]
+    public void OnlyTheLocalPlayerUsesAStationWithoutRoof()
+    {
+        Assert.True(workbench.CheckUsable(player, true));
+        Assert.True(workbench.m_craftRequireRoof);
+        Assert.False(workbench.CheckUsable(other, true));
+        Assert.Equal(new[] { "Center: $msg_stationneedroof" }, Messages());
+    }
+
+    private string[] Messages() => console.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     private T Place<T>(float x) where T : Component, new()
     {

@@ -127,11 +127,11 @@ public sealed class FreeBuild : BaseUnityPlugin
             __state = TemporarilyRemoveStation(__1);
             return true;
         }
-        var piece = pieceStation(__1);
+        var station = pieceStation(__1);
         // For boats and carts, a piece without a station falls back to the "$piece_workbench"
         // name; with none in range of the piece, a message is shown and the original repair is
         // skipped.
-        if (CraftingStation.HaveBuildStationInRange(piece != null ? stationName(piece) : "$piece_workbench", __1.transform.position) != null) return true;
+        if (CraftingStation.HaveBuildStationInRange(station != null ? stationName(station) : "$piece_workbench", __1.transform.position) != null) return true;
         characterMessage.Invoke(__instance, missingStationMessage);
         return false;
     }
